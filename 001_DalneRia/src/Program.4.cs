@@ -21,8 +21,7 @@ using Serilog.Extensions.Logging;
 namespace DalneRia
 {
     /// <summary>
-    /// Values line up with the MQTT control packet type codes; 5 to 7 have no member, so casting
-    /// one of those numbers gives an unnamed value.
+    /// Values line up with the MQTT control packet type codes.
     /// </summary>
     public enum MessageType
     {
@@ -30,6 +29,9 @@ namespace DalneRia
         CONNACK,
         PUBLISH,
         PUBACK,
+        PUBREC,
+        PUBREL,
+        PUBCOMP,
         SUBSCRIBE = 8,
         SUBACK,
         UNSUBSCRIBE,
