@@ -110,14 +110,16 @@ namespace DalneRia
                 IAPIRequestContext api = session.Page!.APIRequest;
                 IFormData form = api.CreateFormData();
                 form.Set("to", to);
-                string error;
+                IAPIResponse resp;
+                string body;
+                bool sent;
                 if (type == "text")
                 {
                     form.Set("message", message);
-                    IAPIResponse resp = await api.PostAsync($"{session.ApiUrl}send", new APIRequestContextOptions { Form = form });
-                    string body = await resp.TextAsync();
-                    MessageData? sent = JsonConvert.DeserializeObject<MessageData>(body);
-                    error = resp.Ok && sent?.Code == 0 && sent.Data != null ? "" : $"send {resp.Status}: {body}";
+                    resp = await api.PostAsync($"{session.ApiUrl}send", new APIRequestContextOptions { Form = form });
+                    body = await resp.TextAsync();
+                    MessageData? data = JsonConvert.DeserializeObject<MessageData>(body);
+                    sent = data?.Code == 0 && data.Data != null;
                 }
                 else
                 {
@@ -135,18 +137,18 @@ namespace DalneRia
                     form.Set("name", upName);
                     form.Set("caption", caption);
                     form.Set("file", new FilePayload { Name = upName, MimeType = MimeTypeMap.GetMimeType(ext), Buffer = await file.BodyAsync() });
-                    IAPIResponse resp = await api.PostAsync($"{session.ApiUrl}upload", new APIRequestContextOptions { Multipart = form });
-                    string body = await resp.TextAsync();
-                    FileMessage? sent = JsonConvert.DeserializeObject<FileMessage>(body);
-                    error = resp.Ok && sent?.Code == 0 && sent.Data != null ? "" : $"upload {resp.Status}: {body}";
+                    resp = await api.PostAsync($"{session.ApiUrl}upload", new APIRequestContextOptions { Multipart = form });
+                    body = await resp.TextAsync();
+                    FileMessage? data = JsonConvert.DeserializeObject<FileMessage>(body);
+                    sent = data?.Code == 0 && data.Data != null;
                 }
-                if (error == "")
+                if (resp.Ok && sent)
                 {
                     Log.Information("Sent {0} to {1} (campaign {2} {3})", type, to, campaignId, name);
                     return null;
                 }
-                Log.Error($"SendChat step {Step}: {error}");
-                return error;
+                Log.Error($"SendChat step {Step}: {resp.Url} {resp.Status}: {body}");
+                return $"{resp.Status}: {body}";
             }
             catch (Exception ex)
             {
