@@ -31,8 +31,8 @@ public partial class Program
                     // and the outer try/catch never sees their exceptions.
                     obj.Messages.ToList().ForEach(async item =>
                     {
-                        // Any exception for one item, such as a JSON parse failure, is swallowed
-                        // here, so one bad item does not stop the others and nothing is logged.
+                        // Any exception for one item, such as a JSON parse failure, is logged
+                        // here, so one bad item does not stop the others.
                         try
                         {
                             if (item.MessageType != null)
@@ -87,14 +87,20 @@ public partial class Program
                                                                 // the same recipient whose text is identical. If two
                                                                 // pending entries have the same recipient and text,
                                                                 // the first one is taken.
-                                                                ListRabbit? checkDariInbox = ChatManagerShared.ChatM.ListPsnRbtWa.FirstOrDefault(x => x.IdTo == message.IdTo && x.Pesan == message.Text);
-                                                                if (checkDariInbox != null)
+                                                                ListRabbit? checkDariInbox;
+                                                                lock (ChatManagerShared.ChatM.ListPsnRbtWa)
                                                                 {
-                                                                    // The entry is removed by IdPesan before publishing,
-                                                                    // so a later echo of the same message cannot match
+                                                                    checkDariInbox = ChatManagerShared.ChatM.ListPsnRbtWa.FirstOrDefault(x => x.IdTo == message.IdTo && x.Pesan == message.Text);
+                                                                    // The entry is removed by IdPesan under the same lock
+                                                                    // as the match and before publishing, so a later or
+                                                                    // concurrent echo of the same message cannot match
                                                                     // it again. Every entry sharing that IdPesan is
                                                                     // removed.
-                                                                    ChatManagerShared.ChatM.ListPsnRbtWa.RemoveAll(x => x.IdPesan == checkDariInbox.IdPesan);
+                                                                    if (checkDariInbox != null)
+                                                                        ChatManagerShared.ChatM.ListPsnRbtWa.RemoveAll(x => x.IdPesan == checkDariInbox.IdPesan);
+                                                                }
+                                                                if (checkDariInbox != null)
+                                                                {
                                                                     await RabbitAccount(message, checkDariInbox.IdAgent, checkDariInbox.IdPesan, true);
                                                                 }
                                                                 else
@@ -110,10 +116,15 @@ public partial class Program
                                                                 // text "file". An image or a video therefore takes
                                                                 // the first "file" entry for that recipient,
                                                                 // whichever kind was sent.
-                                                                ListRabbit? checkDariInbox = ChatManagerShared.ChatM.ListPsnRbtWa.FirstOrDefault(x => x.IdTo == message.IdTo && x.Pesan == "file");
+                                                                ListRabbit? checkDariInbox;
+                                                                lock (ChatManagerShared.ChatM.ListPsnRbtWa)
+                                                                {
+                                                                    checkDariInbox = ChatManagerShared.ChatM.ListPsnRbtWa.FirstOrDefault(x => x.IdTo == message.IdTo && x.Pesan == "file");
+                                                                    if (checkDariInbox != null)
+                                                                        ChatManagerShared.ChatM.ListPsnRbtWa.RemoveAll(x => x.IdPesan == checkDariInbox.IdPesan);
+                                                                }
                                                                 if (checkDariInbox != null)
                                                                 {
-                                                                    ChatManagerShared.ChatM.ListPsnRbtWa.RemoveAll(x => x.IdPesan == checkDariInbox.IdPesan);
                                                                     await RabbitAccount(message, checkDariInbox.IdAgent, checkDariInbox.IdPesan, true);
                                                                 }
                                                                 else
@@ -123,10 +134,15 @@ public partial class Program
                                                             }
                                                             else if (message.Type == InboxTypeEnum.Video)
                                                             {
-                                                                ListRabbit? checkDariInbox = ChatManagerShared.ChatM.ListPsnRbtWa.FirstOrDefault(x => x.IdTo == message.IdTo && x.Pesan == "file");
+                                                                ListRabbit? checkDariInbox;
+                                                                lock (ChatManagerShared.ChatM.ListPsnRbtWa)
+                                                                {
+                                                                    checkDariInbox = ChatManagerShared.ChatM.ListPsnRbtWa.FirstOrDefault(x => x.IdTo == message.IdTo && x.Pesan == "file");
+                                                                    if (checkDariInbox != null)
+                                                                        ChatManagerShared.ChatM.ListPsnRbtWa.RemoveAll(x => x.IdPesan == checkDariInbox.IdPesan);
+                                                                }
                                                                 if (checkDariInbox != null)
                                                                 {
-                                                                    ChatManagerShared.ChatM.ListPsnRbtWa.RemoveAll(x => x.IdPesan == checkDariInbox.IdPesan);
                                                                     await RabbitAccount(message, checkDariInbox.IdAgent, checkDariInbox.IdPesan, true);
                                                                 }
                                                                 else
@@ -190,8 +206,9 @@ public partial class Program
                             }
 
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            Log.Error($"PesanMasuk step {items}: {ex.Message}");
                         }
                     });
                 }

@@ -73,8 +73,9 @@ namespace DalneRia
                     Outbox.AddMessage(dest, message, files, false, data.Id, detail.Id, detail.ProcessBy);
 
                     // One tracking record is written for the body, plus one per attachment name
-                    // below, all sharing IdPesan = data.Id.
-                    ChatM.ListPsnRbtWa.Add(new ListRabbit()
+                    // below, all sharing IdPesan = data.Id. Every use of the list takes its lock,
+                    // since PesanMasuk matches and removes records on another thread.
+                    lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit()
                     {
                         IdTo = dt.ToId,
                         IdFrom = dt.Detail.ProcessBy.ToString(),
@@ -88,7 +89,7 @@ namespace DalneRia
                     {
                         foreach(var a in sentAtt)
                         {
-                            ChatM.ListPsnRbtWa.Add(new ListRabbit()
+                            lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit()
                             {
                                 IdTo = dt.ToId,
                                 IdFrom = dt.Detail.ProcessBy.ToString(),
@@ -136,9 +137,9 @@ namespace DalneRia
                                         string realUrl = botRes.payload.audioUrl.ToString();
 
                                         // The audio type is whatever follows the last dot of the
-                                        // URL. "x.ogg?v=1" yields "ogg?v=1", and a URL with no dot
-                                        // yields the whole URL.
-                                        var ext = realUrl.Split('.');
+                                        // URL's file name. "x.ogg?v=1" yields "ogg", and a name
+                                        // with no dot is passed in whole.
+                                        var ext = Path.GetFileName(new Uri(realUrl).AbsolutePath).Split('.');
                                         string ex = ext[ext.Length - 1];
 
                                         await sendMessage(
@@ -193,14 +194,15 @@ namespace DalneRia
                                     if (botRes.payload.items != null)
                                     {
                                         // Cards are joined with a blank line between them. Two
-                                        // items give "- T1\nS1\nU1\n\n- T2\nS2\nU2\n". An empty
-                                        // item list leaves cards empty and nothing is sent.
+                                        // items give "- T1\nS1\nU1\n\n- T2\nS2\nU2\n"; a missing field
+                                        // leaves its line empty. An empty item list leaves cards
+                                        // empty and nothing is sent.
                                         string cards = "";
                                         string card = "";
 
                                         foreach (var it in botRes.payload.items)
                                         {
-                                            card = "- " + it.title.ToString() + "\n" + it.subtitle.ToString() + "\n" + it.imageUrl.ToString() + "\n";
+                                            card = "- " + it.title?.ToString() + "\n" + it.subtitle?.ToString() + "\n" + it.imageUrl?.ToString() + "\n";
                                             cards += cards == "" ? card : "\n" + card;
                                         }
 
@@ -273,7 +275,7 @@ namespace DalneRia
                                         {
                                             await sendMessage(
                                                 detail.ProcessBy.ToString(),
-                                                acc.BotName + ": " + botRes.payload.text.ToString() + "\n" + opts,
+                                                acc.BotName + ": " + botRes.payload.text?.ToString() + "\n" + opts,
                                                 dt.ToId,
                                                 "",
                                                 "text",
@@ -300,7 +302,7 @@ namespace DalneRia
                                         {
                                             await sendMessage(
                                                 detail.ProcessBy.ToString(),
-                                                acc.BotName + ": " + botRes.payload.text.ToString() + "\n" + opts,
+                                                acc.BotName + ": " + botRes.payload.text?.ToString() + "\n" + opts,
                                                 dt.ToId,
                                                 "",
                                                 "text",
@@ -349,7 +351,7 @@ namespace DalneRia
                     // An empty body writes no text tracking record. Attachments are then tracked
                     // only by the single "file" record below.
                     if (detail.Body != "")
-                        ChatM.ListPsnRbtWa.Add(new ListRabbit()
+                        lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit()
                         {
                             IdTo = dt.ToId,
                             IdFrom = dt.Detail.ProcessBy.ToString(),
@@ -384,7 +386,7 @@ namespace DalneRia
                     // Only one "file" tracking record is written, however many attachments follow.
                     if (files.Count() > 0 && detail.Body == "")
                     {
-                        ChatM.ListPsnRbtWa.Add(new ListRabbit()
+                        lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit()
                         {
                             IdTo = dt.ToId,
                             IdFrom = dt.Detail.ProcessBy.ToString(),
@@ -398,15 +400,15 @@ namespace DalneRia
                         foreach (var f in files)
                         {
                             // The extension is taken after the last dot of the full file URL, and
-                            // the comparison is case-sensitive. "a.b.pdf" gives "pdf". "photo.JPG"
-                            // falls to the generic branch with type "JPG" instead of "image".
+                            // the comparison ignores case. "a.b.pdf" gives "pdf". "photo.JPG" is
+                            // sent as an image.
                             var ext = f.Filename.Split('.');
 
                             if (ext.Length > 0)
                             {
                                 string ex = ext[ext.Length - 1];
 
-                                if (ex == "png" || ex == "jpg" || ex == "jpeg")
+                                if (ex.ToLower() == "png" || ex.ToLower() == "jpg" || ex.ToLower() == "jpeg")
                                 {
                                     await sendMessage(
                                         detail.ProcessBy.ToString(),
@@ -420,7 +422,7 @@ namespace DalneRia
                                         data.Name
                                      );
                                 }
-                                else if (ex == "mp4")
+                                else if (ex.ToLower() == "mp4")
                                 {
                                     await sendMessage(
                                         detail.ProcessBy.ToString(),

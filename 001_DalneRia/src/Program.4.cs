@@ -178,6 +178,7 @@ namespace DalneRia
                 {
                     Bot = null;
                     SecondaryBot = null;
+                    Inbox.botProcess = null;
                     Log.Debug("Successfully deactivated bot");
                 }
 

@@ -154,7 +154,7 @@ namespace DalneRia
                             // content. Without the marker, the whole URL becomes the body.
                             if (message.MediaUrl.Contains("[-|<=obsalin=>|-]"))
                             {
-                                // Only the text after the first marker is kept. If that text is
+                                // Only the text after the first marker is kept as the body. If that text is
                                 // the storage-limit notice, the record is sent with no body and
                                 // BodyType 17 instead of the media type.
                                 message.MediaUrl = message.MediaUrl.Split("[-|<=obsalin=>|-]")[1];
@@ -163,6 +163,10 @@ namespace DalneRia
                                     Detail.Body = null;
                                     Detail.BodyType = 17;
                                 }                                   
+                                else
+                                {
+                                    Detail.Body = message.MediaUrl;
+                                }
                             }
                             else
                             {
@@ -386,6 +390,10 @@ namespace DalneRia
                                 {
                                     Detail.Body = null;
                                     Detail.BodyType = 17;
+                                }
+                                else
+                                {
+                                    Detail.Body = message.MediaUrl;
                                 }
                             }
                             else

@@ -65,7 +65,7 @@ public class DalneRiaTests
         string b = Agents.NewBuyer();
         await Buyer(b, new { text = "halo", replyId = "m-1" });
         foreach (string type in new[] { "Audio", "Image", "Video", "Sticker", "StickerNotFound" })
-            await Buyer(b, new { type, mediaUrl = $"http://media/{type}" });
+            await Buyer(b, new { type, mediaUrl = type == "Image" ? "thumb[-|<=obsalin=>|-]http://media/Image" : $"http://media/{type}" });
         await Buyer(b, new { type = "Post", text = "cek ini", mediaUrl = "http://media/user", username = "budi", postUrl = "http://post/1", thumbUrl = "http://thumb/1" });
         await Buyer(b, new { type = "Profile", text = "profil", username = "toko", displayname = "Toko", profileUrl = "http://profile/1" });
 
@@ -76,6 +76,7 @@ public class DalneRiaTests
         Assert.Equal(("halo", 11), (byType[1].Detail.Body, byType[1].Detail.Status));
         Assert.EndsWith("[-|<=IdAlias=>|-]m-1", byType[1].Data.BodyText);
         Assert.Equal("http://media/Sticker", byType[7].Detail.Body);
+        Assert.Equal("http://media/Image", byType[3].Detail.Body);
         Assert.Equal("http://post/1", JObject.Parse(byType[24].Data.Body!)["Link"]!.ToString());
         Assert.Equal("http://profile/1", JObject.Parse(byType[25].Data.Body!)["Link"]!.ToString());
     }
@@ -97,6 +98,10 @@ public class DalneRiaTests
         Assert.Equal(new[] { (replies[0].Data.Id, "77", 1), (replies[1].Data.Id, "77", 1), (replies[2].Data.Id, "77", 3), (0L, "0", 1) },
             crm.Select(x => (x.Data.Id, x.Detail.Note!, x.Detail.BodyType)).OrderBy(x => x.Item1 == 0).ThenBy(x => x.Item1));
         Assert.DoesNotContain(ChatM.ListPsnRbtWa.ToList(), x => x.IdTo == b);
+
+        // The seller's own video, sent from elsewhere, with the media link after the marker.
+        await Buyer("dalne", new { name = "Toko Dalne", type = "Video", mediaUrl = $"thumb[-|<=obsalin=>|-]http://media/{b}" });
+        Assert.Single(await Agents.CrmRecords(x => x.Source == "Success" && x.Detail.Body == $"http://media/{b}", 1));
     }
 
     [Fact]
@@ -144,6 +149,7 @@ public class DalneRiaTests
 
         Agents.Publish(Queue, Agents.UpdateBot(Lazada.Account, 0));
         Assert.Null(await Agents.Until(() => Task.FromResult(Lazada.Bot), bot => bot == null));
+        Assert.Null(Lazada.Inbox!.botProcess);
         string b = Agents.NewBuyer();
         await Buyer(b);
         await Agents.CrmRecords(x => x.SenderId == b, 1);
