@@ -157,10 +157,11 @@ namespace EvdaVel
                 }
                 else
                 {
-                    // When the bot is switched off, the inbox is kept as it was and only the bot
-                    // references are cleared.
+                    // When the bot is switched off, the inbox is kept and its bot handler is
+                    // cleared with the bot references, so the old bot no longer answers.
                     Bot = null;
                     Bot2 = null;
+                    Inbox.botProcess = null;
                     Log.Debug("Successfully deactivated bot");
                 }
 

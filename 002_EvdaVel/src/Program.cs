@@ -74,7 +74,7 @@ namespace EvdaVel
                     else
                     {
                         Outbox.AddMessage(idNamaList, messages, attachments, false, msgData.Id, detail.Id, detail.ProcessBy);
-                        ChatM.ListPsnRbtWa.Add(new ListRabbit
+                        lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit
                         {
                             IdTo = chat.ToId,
                             IdFrom = chat.Detail.ProcessBy.ToString(),
@@ -90,7 +90,7 @@ namespace EvdaVel
                         if (fileNames.Count() > 0)
                             foreach (var fileName in fileNames)
                             {
-                                ChatM.ListPsnRbtWa.Add(new ListRabbit
+                                lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit
                                 {
                                     IdTo = chat.ToId,
                                     IdFrom = chat.Detail.ProcessBy.ToString(),
@@ -131,10 +131,10 @@ namespace EvdaVel
                                     if (payload.payload.audioUrl != null)
                                     {
                                         string fileName = payload.payload.audioUrl.ToString();
-                                        // The last dot-separated part is sent as the message type,
-                                        // so "clip.ogg" gives "ogg". A URL with no dot passes in
-                                        // whole.
-                                        var filethumbs = fileName.Split('.');
+                                        // The last dot-separated part of the URL's file name is sent
+                                        // as the message type, so "clip.ogg?v=1" gives "ogg". A name
+                                        // with no dot passes in whole.
+                                        var filethumbs = Path.GetFileName(new Uri(fileName).AbsolutePath).Split('.');
                                         var filethumb = filethumbs[filethumbs.Length - 1];
                                         await sendMessage(detail.ProcessBy.ToString(), payload.payload.audioUrl.ToString(), chat.ToId, "", filethumb, campaignId: msgData.Id);
                                     }
@@ -185,7 +185,7 @@ namespace EvdaVel
 
                                         if (lbl != "")
                                         {
-                                            await sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + payload.payload.text.ToString() + "\n" + lbl, chat.ToId, "", "text", campaignId: msgData.Id);
+                                            await sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + payload.payload.text?.ToString() + "\n" + lbl, chat.ToId, "", "text", campaignId: msgData.Id);
                                         }
                                     }
                                     break;
@@ -205,7 +205,7 @@ namespace EvdaVel
 
                                         if (lbl != "")
                                         {
-                                            await sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + payload.payload.text.ToString() + "\n" + lbl, chat.ToId, "", "text", campaignId: msgData.Id);
+                                            await sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + payload.payload.text?.ToString() + "\n" + lbl, chat.ToId, "", "text", campaignId: msgData.Id);
                                         }
                                     }
                                     break;
@@ -219,8 +219,9 @@ namespace EvdaVel
                                         {
                                             // Each item is title, subtitle and image URL on
                                             // separate lines, with a trailing newline, so items
-                                            // are separated by a blank line.
-                                            line = "- " + dt.title.ToString() + "\n" + dt.subtitle.ToString() + "\n" + dt.imageUrl.ToString() + "\n" + "";
+                                            // are separated by a blank line. A missing field
+                                            // leaves its line empty.
+                                            line = "- " + dt.title?.ToString() + "\n" + dt.subtitle?.ToString() + "\n" + dt.imageUrl?.ToString() + "\n" + "";
 
                                             strItems += strItems == "" ? line : "\n" + line;
                                         }
@@ -262,7 +263,7 @@ namespace EvdaVel
                     // The report record is added before sending, so it stays even if the send
                     // throws.
                     if (detail.Body != "")
-                        ChatM.ListPsnRbtWa.Add(new ListRabbit
+                        lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit
                         {
                             IdTo = chat.ToId,
                             IdFrom = chat.Detail.ProcessBy.ToString(),
@@ -288,7 +289,7 @@ namespace EvdaVel
                     {
                         // Non-campaign messages add a single "file" report record for all
                         // attachments, while campaigns add one record per file name.
-                        ChatM.ListPsnRbtWa.Add(new ListRabbit
+                        lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit
                         {
                             IdTo = chat.ToId,
                             IdFrom = chat.Detail.ProcessBy.ToString(),
@@ -307,13 +308,13 @@ namespace EvdaVel
                             if (filethumbs.Length > 0)
                             {
                                 var filethumb = filethumbs[filethumbs.Length - 1];
-                                // The extension test is case-sensitive, so "PNG" or "MP4" goes to
-                                // the later branches.
-                                if (filethumb == "png" || filethumb == "jpg" || filethumb == "jpeg")
+                                // The extension test ignores case, so "PNG" is sent as an image
+                                // and "MP4" as a video.
+                                if (filethumb.ToLower() == "png" || filethumb.ToLower() == "jpg" || filethumb.ToLower() == "jpeg")
                                 {
                                     await sendMessage(detail.ProcessBy.ToString(), filename, chat.ToId, fileUrl.Caption, "image", campaignId: msgData.Id, name:  msgData.Name);
                                 }
-                                else if (filethumb == "mp4")
+                                else if (filethumb.ToLower() == "mp4")
                                 {
                                     // The video name is the original name cut at the first ".mp4",
                                     // so "clip.mp4" gives "clip".

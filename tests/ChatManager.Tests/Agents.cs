@@ -165,6 +165,7 @@ public sealed class Agents : IDisposable
             new { type = "video", payload = new { videoUrl = StoreUrl("clip.mp4") } },
             new { type = "file", payload = new { fileUrl = StoreUrl("doc.pdf"), title = "report.pdf" } },
             new { type = "carousel", payload = new { items = new[] { new { title = "A", subtitle = "a", imageUrl = "u1" }, new { title = "B", subtitle = "b", imageUrl = "u2" } } } },
+            new { type = "carousel", payload = new { items = new[] { new { title = "C" } } } },
             new { type = "card", payload = new { imageUrl = StoreUrl("pic.png") } },
             new { type = "location", payload = new { address = "Jl. Sudirman", latitude = "-6.2", longitude = "106.8" } },
             new { type = "choice", payload = new { text = "Pilih", options = new[] { new { label = "Ya", value = "1" } } } },
@@ -177,16 +178,16 @@ public sealed class Agents : IDisposable
             msg.Data.Body = JsonConvert.SerializeObject(hook);
             Publish(queue, msg);
         }
-        await SentEntries(b, 10);
+        await SentEntries(b, 11);
         await Task.Delay(1500);
         string[] expected =
         {
             "text:Bot Toko: hi", "image:pic.png", "file:sound.ogg", "video:clip.mp4", "file:report.pdf",
-            "text:Bot Toko: \n- A\na\nu1\n\n- B\nb\nu2\n", "image:pic.png",
+            "text:Bot Toko: \n- A\na\nu1\n\n- B\nb\nu2\n", "text:Bot Toko: \n- C\n\n\n", "image:pic.png",
             "text:Bot Toko: https://maps.google.com/maps?q=-6.2,106.8&z=20",
             "text:Bot Toko: Pilih\n- Ya\n    ketik \"1\"", "text:Bot Toko: Ukuran\n- M\n    ketik \"m\"",
         };
-        Assert.Equal(expected.OrderBy(x => x), (await Sent(b, 10)).OrderBy(x => x));
+        Assert.Equal(expected.OrderBy(x => x), (await Sent(b, 11)).OrderBy(x => x));
     }
 
     public void Dispose()

@@ -96,5 +96,6 @@ public class EvdaVelTests
         Assert.Null(await Agents.Until(() => Task.FromResult(CoId.Bot2), bot => bot == null));
         Assert.Null(CoId.Bot);
         Assert.Same(on, CoId.Inbox);
+        Assert.Null(on.botProcess);
     }
 }
