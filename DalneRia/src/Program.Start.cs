@@ -83,7 +83,7 @@ namespace DalneRia
             {
                 // Logging is set up first so every later step, including failures, is written
                 // under this account's name.
-                Log.Logger = ChatM.GetSerilogsAgent("Lazada", (string)Account.Name);
+                Log.Logger = ChatM.GetSerilogsAgent("Lazada", Account.Name);
 
                 var loggerFactory = new SerilogLoggerFactory(Log.Logger);
 
@@ -103,19 +103,19 @@ namespace DalneRia
                 {
                     Log.Debug("Init bot...");
                     Bot = new Chatbot(
-                        (string)Account.BotName,
-                        (string)Account.BotEngine,
-                        (string)Account.BotEndpoint,
-                        (string)Account.BotChannel,
-                        (string)Account.BotUsername,
-                        (string)Account.BotPassword,
-                        (string)Account.BotOptions,
-                        (string)Account.Channel
+                        Account.BotName,
+                        Account.BotEngine,
+                        Account.BotEndpoint,
+                        Account.BotChannel,
+                        Account.BotUsername,
+                        Account.BotPassword,
+                        Account.BotOptions,
+                        Account.Channel
                     );
 
                     // The bot is hooked into the inbox even when initialisation reports an error;
                     // the error is only logged.
-                    RsApi<object> resp = await ((Task<RsApi<object>>)Bot.BotInit());
+                    RsApi<object> resp = await Bot.BotInit();
                     SecondaryBot = Bot;
                     // From here incoming messages are handed to the bot for automatic replies.
                     Inbox.botProcess = SecondaryBot.BotProcess;
@@ -166,7 +166,7 @@ namespace DalneRia
                         account.Channel
                     );
 
-                    RsApi<object> resp = await ((Task<RsApi<object>>)Bot.BotInit());
+                    RsApi<object> resp = await Bot.BotInit();
                     SecondaryBot = Bot;
                     Inbox.botProcess = SecondaryBot.BotProcess;
                     if (resp.IsError)

@@ -67,9 +67,8 @@ namespace EvdaVel
 
             try
             {
-                // The cast assumes the shared agent returns a Serilog logger; every Log call below
-                // writes through it.
-                Log.Logger = (Serilog.ILogger)ChatM.GetSerilogsAgent("LazadaCoId", Account.Name);
+                // Every Log call below writes through the shared agent's Serilog logger.
+                Log.Logger = ChatM.GetSerilogsAgent("LazadaCoId", Account.Name);
 
                 SerilogLoggerFactory _loggerFactory = new SerilogLoggerFactory(Log.Logger);
 
@@ -77,10 +76,10 @@ namespace EvdaVel
                 // interval.
                 Outbox = new LazadaCoIdOutbox(Account, Session.IntervalMin, Session.IntervalMax);
 
-                Outbox.sendMessage = new LazadaCoIdOutbox.SendMessage(sendMessage);
+                Outbox.sendMessage = sendMessage;
 
                 Inbox = new AxInbox(Account);
-                Inbox.sendMessage = new AxInbox.SendMessage(sendMessageAxInbox);
+                Inbox.sendMessage = sendMessageAxInbox;
 
                 Log.Debug("|=======================|");
                 Log.Debug("|   CHAT LazadaCoId.Com  |");
@@ -104,7 +103,7 @@ namespace EvdaVel
                         Bot2 = Bot;
 
                         // The inbox hands incoming messages to this bot through the delegate.
-                        Inbox.botProcess = new AxInbox.BotProcess(Bot2.BotProcess);
+                        Inbox.botProcess = Bot2.BotProcess;
 
                         if (outBotInit.IsError) Log.Error("{0}", outBotInit.ErrMsg);
                         else Log.Debug("{0}", outBotInit.Output);
@@ -140,7 +139,7 @@ namespace EvdaVel
                     // A fresh inbox is made for the new account, so the previous inbox and its bot
                     // handler are dropped.
                     Inbox = new AxInbox(account);
-                    Inbox.sendMessage = new AxInbox.SendMessage(sendMessageAxInbox);
+                    Inbox.sendMessage = sendMessageAxInbox;
 
                     Bot = new Chatbot(
                             account.BotName, account.BotEngine, account.BotEndpoint, account.BotChannel, account.BotUsername,
@@ -150,7 +149,7 @@ namespace EvdaVel
                     var outBotInit = await Bot.BotInit();
                     Bot2 = Bot;
 
-                    Inbox.botProcess = new AxInbox.BotProcess(Bot2.BotProcess);
+                    Inbox.botProcess = Bot2.BotProcess;
 
                     if (outBotInit.IsError) Log.Error("{0}", outBotInit.ErrMsg);
                     else Log.Debug("{0}", outBotInit.Output);
