@@ -212,7 +212,6 @@ public partial class Program
                         }
                     });
                 }
-                obj = null;
             }
         }
         catch (Exception dt)

@@ -23,19 +23,14 @@ namespace DalneRia
             try
             {
                 step = 1;
-                List<RabbitMsg> listPesan = new List<RabbitMsg>();
-
                 step = 2;
-                var dt = msg;
-
                 step = 3;
-                var data = dt.Data;
-                var detail = dt.Detail;
-                var contact = dt.Contact;
+                var data = msg.Data;
+                var detail = msg.Detail;
 
                 step = 5;
                 var message = new List<string>() { detail.Body };
-                var dest = new List<IdNama>() { new IdNama(dt.ToId, dt.ToName) };
+                var dest = new List<IdNama>() { new IdNama(msg.ToId, msg.ToName) };
                 var files = new List<ObsalinFile>();
 
                 var mapsUrl = "";
@@ -66,7 +61,7 @@ namespace DalneRia
                 }
 
                 step = 8;
-                if (dt.Source == "Campaign")
+                if (msg.Source == "Campaign")
                 {
                     // Campaign messages are queued, not sent directly. Text and files go together
                     // under the campaign and detail ids.
@@ -77,12 +72,12 @@ namespace DalneRia
                     // since PesanMasuk matches and removes records on another thread.
                     lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit()
                     {
-                        IdTo = dt.ToId,
-                        IdFrom = dt.Detail.ProcessBy.ToString(),
-                        IdAgent = dt.Detail.Note == null ? "0" : dt.Detail.Note,
+                        IdTo = msg.ToId,
+                        IdFrom = msg.Detail.ProcessBy.ToString(),
+                        IdAgent = msg.Detail.Note == null ? "0" : msg.Detail.Note,
                         IdPesan = data.Id,
                         Pesan = detail.Body,
-                        dariCRM = dt.Source == "OutboxCRM" ? true : false,
+                        dariCRM = msg.Source == "OutboxCRM" ? true : false,
                     });
 
                     if (sentAtt.Count() > 0)
@@ -91,17 +86,17 @@ namespace DalneRia
                         {
                             lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit()
                             {
-                                IdTo = dt.ToId,
-                                IdFrom = dt.Detail.ProcessBy.ToString(),
-                                IdAgent = dt.Detail.Note == null ? "0" : dt.Detail.Note,
+                                IdTo = msg.ToId,
+                                IdFrom = msg.Detail.ProcessBy.ToString(),
+                                IdAgent = msg.Detail.Note == null ? "0" : msg.Detail.Note,
                                 IdPesan = data.Id,
                                 Pesan = a,
-                                dariCRM = dt.Source == "OutboxCRM" ? true : false,
+                                dariCRM = msg.Source == "OutboxCRM" ? true : false,
                             });
                         }
                     }
                 }
-                else if (dt.Source == "BotpressCloud")
+                else if (msg.Source == "BotpressCloud")
                 {
                     // If the body does not deserialize, or has no payload, nothing is sent and
                     // nothing is logged. Only an unknown type reaches the warning below.
@@ -123,7 +118,7 @@ namespace DalneRia
                                         await sendMessage(
                                             detail.ProcessBy.ToString(),
                                             botRes.payload.imageUrl.ToString(),
-                                            dt.ToId,
+                                            msg.ToId,
                                             "",
                                             "image",
                                             campaignId: data.Id
@@ -145,7 +140,7 @@ namespace DalneRia
                                         await sendMessage(
                                             detail.ProcessBy.ToString(),
                                             botRes.payload.audioUrl.ToString(),
-                                            dt.ToId,
+                                            msg.ToId,
                                             "",
                                             ex,
                                             campaignId: data.Id
@@ -159,7 +154,7 @@ namespace DalneRia
                                         await sendMessage(
                                             detail.ProcessBy.ToString(),
                                             botRes.payload.videoUrl.ToString(),
-                                            dt.ToId,
+                                            msg.ToId,
                                             "",
                                             "video",
                                             campaignId: data.Id
@@ -181,7 +176,7 @@ namespace DalneRia
                                         await sendMessage(
                                             detail.ProcessBy.ToString(),
                                             botRes.payload.fileUrl.ToString(),
-                                            dt.ToId,
+                                            msg.ToId,
                                             "",
                                             ex,
                                             fileName.Split($".{ex}")[0],
@@ -211,7 +206,7 @@ namespace DalneRia
                                             await sendMessage(
                                                 detail.ProcessBy.ToString(),
                                                 $"{acc.BotName}: \n{cards}",
-                                                dt.ToId,
+                                                msg.ToId,
                                                 "",
                                                 "text",
                                                 null,
@@ -229,7 +224,7 @@ namespace DalneRia
                                         await sendMessage(
                                             detail.ProcessBy.ToString(),
                                             botRes.payload.imageUrl.ToString(),
-                                            dt.ToId,
+                                            msg.ToId,
                                             "",
                                             "image",
                                             campaignId: data.Id
@@ -247,7 +242,7 @@ namespace DalneRia
                                         await sendMessage(
                                             detail.ProcessBy.ToString(),
                                             $"{acc.BotName}: {locUrl}",
-                                            dt.ToId,
+                                            msg.ToId,
                                             "",
                                             "text",
                                             null,
@@ -276,7 +271,7 @@ namespace DalneRia
                                             await sendMessage(
                                                 detail.ProcessBy.ToString(),
                                                 acc.BotName + ": " + botRes.payload.text?.ToString() + "\n" + opts,
-                                                dt.ToId,
+                                                msg.ToId,
                                                 "",
                                                 "text",
                                                 campaignId: data.Id
@@ -303,7 +298,7 @@ namespace DalneRia
                                             await sendMessage(
                                                 detail.ProcessBy.ToString(),
                                                 acc.BotName + ": " + botRes.payload.text?.ToString() + "\n" + opts,
-                                                dt.ToId,
+                                                msg.ToId,
                                                 "",
                                                 "text",
                                                 campaignId: data.Id
@@ -318,7 +313,7 @@ namespace DalneRia
                                         await sendMessage(
                                             detail.ProcessBy.ToString(),
                                             acc.BotName + ": " + botRes.payload.text.ToString(),
-                                            dt.ToId,
+                                            msg.ToId,
                                             "",
                                             "text",
                                             campaignId: data.Id
@@ -353,12 +348,12 @@ namespace DalneRia
                     if (detail.Body != "")
                         lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit()
                         {
-                            IdTo = dt.ToId,
-                            IdFrom = dt.Detail.ProcessBy.ToString(),
-                            IdAgent = dt.Detail.Note == null ? "0" : mapsUrl != "" ? $"{dt.Detail.Note}[-{{=||=}}-]" : dt.Detail.Note,
+                            IdTo = msg.ToId,
+                            IdFrom = msg.Detail.ProcessBy.ToString(),
+                            IdAgent = msg.Detail.Note == null ? "0" : mapsUrl != "" ? $"{msg.Detail.Note}[-{{=||=}}-]" : msg.Detail.Note,
                             IdPesan = data.Id,
                             Pesan = detail.Body == "" ? sentAtt.FirstOrDefault() : mapsUrl != "" ? mapsUrl : detail.Body,
-                            dariCRM = dt.Source == "OutboxCRM" ? true : false,
+                            dariCRM = msg.Source == "OutboxCRM" ? true : false,
                         });
 
                     if (sentAtt.Count() > 0) sentAtt.Remove(sentAtt.FirstOrDefault());
@@ -369,7 +364,7 @@ namespace DalneRia
                         await sendMessage(
                             detail.ProcessBy.ToString(),
                             mapsUrl != "" ? mapsUrl : detail.Body,
-                            dt.ToId,
+                            msg.ToId,
                             "",
                             "text",
                             null,
@@ -388,12 +383,12 @@ namespace DalneRia
                     {
                         lock (ChatM.ListPsnRbtWa) ChatM.ListPsnRbtWa.Add(new ListRabbit()
                         {
-                            IdTo = dt.ToId,
-                            IdFrom = dt.Detail.ProcessBy.ToString(),
-                            IdAgent = dt.Detail.Note == null ? "0" : dt.Detail.Note,
+                            IdTo = msg.ToId,
+                            IdFrom = msg.Detail.ProcessBy.ToString(),
+                            IdAgent = msg.Detail.Note == null ? "0" : msg.Detail.Note,
                             IdPesan = data.Id,
                             Pesan = "file",
-                            dariCRM = dt.Source == "OutboxCRM" ? true : false,
+                            dariCRM = msg.Source == "OutboxCRM" ? true : false,
                         });
 
                         step = 13;
@@ -413,7 +408,7 @@ namespace DalneRia
                                     await sendMessage(
                                         detail.ProcessBy.ToString(),
                                         f.Filename,
-                                        dt.ToId,
+                                        msg.ToId,
                                         f.Caption,
                                         "image",
                                         null,
@@ -427,7 +422,7 @@ namespace DalneRia
                                     await sendMessage(
                                         detail.ProcessBy.ToString(),
                                         f.Filename,
-                                        dt.ToId,
+                                        msg.ToId,
                                         f.Caption,
                                         "video",
                                         f.Name.Split($".{ex}")[0],
@@ -443,7 +438,7 @@ namespace DalneRia
                                         await sendMessage(
                                             detail.ProcessBy.ToString(),
                                             f.Filename,
-                                            dt.ToId,
+                                            msg.ToId,
                                             f.Caption,
                                             ex,
                                             f.Filename.Split($".{ex}")[0],
@@ -457,7 +452,7 @@ namespace DalneRia
                                         await sendMessage(
                                              detail.ProcessBy.ToString(),
                                             f.Filename,
-                                            dt.ToId,
+                                            msg.ToId,
                                             f.Caption,
                                             ex,
                                             f.Name,

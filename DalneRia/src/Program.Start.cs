@@ -85,8 +85,6 @@ namespace DalneRia
                 // under this account's name.
                 Log.Logger = ChatM.GetSerilogsAgent("Lazada", Account.Name);
 
-                var loggerFactory = new SerilogLoggerFactory(Log.Logger);
-
                 // Outgoing sends are paced by the session's minimum and maximum interval settings.
                 Outbox = new LazadaOutbox(Session.IntervalMin, Session.IntervalMax);
                 Outbox.sendMessage = sendMessage;

@@ -70,8 +70,6 @@ namespace EvdaVel
                 // Every Log call below writes through the shared agent's Serilog logger.
                 Log.Logger = ChatM.GetSerilogsAgent("LazadaCoId", Account.Name);
 
-                SerilogLoggerFactory _loggerFactory = new SerilogLoggerFactory(Log.Logger);
-
                 // The outbox spaces outgoing messages by the session's minimum and maximum
                 // interval.
                 Outbox = new LazadaCoIdOutbox(Account, Session.IntervalMin, Session.IntervalMax);

@@ -16,22 +16,17 @@ namespace EvdaVel
         /// Callers cannot await this method, so every failure has to end in the catch below, which
         /// only logs it with the last step reached.
         /// </summary>
-        private static async void ProcessMessage(RabbitMsg msg)
+        private static async void ProcessMessage(RabbitMsg chat)
         {
             // The step value is only for the error log and should be set before each phase.
             var step = 0;
-            RabbitMsg? currentMsg = null;
             try
             {
                 step = 1;
-                var collectMessages = new List<RabbitMsg>();
                 step = 2;
-                currentMsg = msg;
-                var chat = msg;
                 step = 3;
                 var msgData = chat.Data;
                 var detail = chat.Detail;
-                var contact = chat.Contact;
 
                 step = 5;
                 List<string> messages = new List<string> { detail.Body };
