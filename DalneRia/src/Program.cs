@@ -156,12 +156,12 @@ namespace DalneRia
                             {
                                 // Only the text after the first marker is kept as the body. If that text is
                                 // the storage-limit notice, the record is sent with no body and
-                                // BodyType 17 instead of the media type.
+                                // BodyType LimitStorage instead of the media type.
                                 message.MediaUrl = message.MediaUrl.Split("[-|<=obsalin=>|-]")[1];
                                 if (message.MediaUrl == "Your storage reached limit. Upgrade your storage limit to upload new Files")
                                 {
                                     Detail.Body = null;
-                                    Detail.BodyType = 17;
+                                    Detail.BodyType = (int)InboxTypeEnum.LimitStorage;
                                 }                                   
                                 else
                                 {
@@ -389,7 +389,7 @@ namespace DalneRia
                                 if (message.MediaUrl == "Your storage reached limit. Upgrade your storage limit to upload new Files")
                                 {
                                     Detail.Body = null;
-                                    Detail.BodyType = 17;
+                                    Detail.BodyType = (int)InboxTypeEnum.LimitStorage;
                                 }
                                 else
                                 {
@@ -552,9 +552,9 @@ namespace DalneRia
                     Detail.CampaignId = 0;
                     Detail.ContactId = 0;
                     Detail.Subject = errorMsg;
-                    // Failed sends only distinguish text (1) from everything else (3). The error
-                    // text rides in Detail.Subject.
-                    Detail.BodyType = tipeText? 1 : 3;
+                    // Failed sends only distinguish Text from everything else, which goes as Image.
+                    // The error text rides in Detail.Subject.
+                    Detail.BodyType = tipeText ? (int)InboxTypeEnum.Text : (int)InboxTypeEnum.Image;
                     Detail.Body = message;
                     Detail.Status = 1;
                     Detail.Tags = "";
