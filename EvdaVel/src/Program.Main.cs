@@ -12,7 +12,7 @@ namespace EvdaVel
         public static LazadaCoIdOutbox? Outbox = null;
         public static AxInbox? Inbox = null;
         public static Chatbot? Bot = null;
-        public static Chatbot? Bot2 = null;
+        public static Chatbot? SecondaryBot = null;
         public static IConnection? clientAgent = null;
         public static DalneRia.LazadaSession LazadaSession = new DalneRia.LazadaSession();
         private static string storageStatePath = "";

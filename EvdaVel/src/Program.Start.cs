@@ -95,13 +95,13 @@ namespace EvdaVel
                             Account.BotPassword, Account.BotOptions, Account.Channel
                             );
 
-                        // Bot2 is set even when initialisation reports an error, so the inbox
-                        // still gets a handler; the error is only logged.
+                        // SecondaryBot is set even when initialisation reports an error, so the
+                        // inbox still gets a handler; the error is only logged.
                         var outBotInit = await Bot.BotInit();
-                        Bot2 = Bot;
+                        SecondaryBot = Bot;
 
                         // The inbox hands incoming messages to this bot through the delegate.
-                        Inbox.botProcess = Bot2.BotProcess;
+                        Inbox.botProcess = SecondaryBot.BotProcess;
 
                         if (outBotInit.IsError) Log.Error("{0}", outBotInit.ErrMsg);
                         else Log.Debug("{0}", outBotInit.Output);
@@ -145,9 +145,9 @@ namespace EvdaVel
                             );
 
                     var outBotInit = await Bot.BotInit();
-                    Bot2 = Bot;
+                    SecondaryBot = Bot;
 
-                    Inbox.botProcess = Bot2.BotProcess;
+                    Inbox.botProcess = SecondaryBot.BotProcess;
 
                     if (outBotInit.IsError) Log.Error("{0}", outBotInit.ErrMsg);
                     else Log.Debug("{0}", outBotInit.Output);
@@ -157,7 +157,7 @@ namespace EvdaVel
                     // When the bot is switched off, the inbox is kept and its bot handler is
                     // cleared with the bot references, so the old bot no longer answers.
                     Bot = null;
-                    Bot2 = null;
+                    SecondaryBot = null;
                     Inbox.botProcess = null;
                     Log.Debug("Successfully deactivated bot");
                 }

@@ -93,7 +93,7 @@ public class EvdaVelTests
         Assert.Equal("Halo Rina, kami terima pesan \"ada stok\" (2 kata).", await on.botProcess!("b-1", "Rina", "ada stok", "text"));
 
         Agents.Publish(Queue, Agents.UpdateBot(CoId.Account, 0));
-        Assert.Null(await Agents.Until(() => Task.FromResult(CoId.Bot2), bot => bot == null));
+        Assert.Null(await Agents.Until(() => Task.FromResult(CoId.SecondaryBot), bot => bot == null));
         Assert.Null(CoId.Bot);
         Assert.Same(on, CoId.Inbox);
         Assert.Null(on.botProcess);
