@@ -36,7 +36,7 @@ namespace EvdaVel
                     new(chat.ToId, chat.ToName)
                 };
                 List<ObsalinFile> attachments = new List<ObsalinFile>();
-                var noteTag = "";
+                var mapsUrl = "";
 
                 step = 6;
                 var fileNames = new List<string>();
@@ -101,122 +101,122 @@ namespace EvdaVel
                 else if (chat.Source == "BotpressCloud")
                 {
 
-                    // For the bot, Body holds the webhook JSON. A null payload or inner payload
-                    // sends nothing and logs nothing.
-                    var payload = Newtonsoft.Json.JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(chat.Data.Body);
-                    if (payload != null)
+                    // For the bot, Body holds the webhook JSON. A null webhook or payload sends
+                    // nothing and logs nothing.
+                    var botRes = Newtonsoft.Json.JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(chat.Data.Body);
+                    if (botRes != null)
                     {
-                        if (payload.payload != null)
+                        if (botRes.payload != null)
                         {
                             // Bot replies start with this account's bot name.
                             var acc = Account;
-                            switch (payload.type)
+                            switch (botRes.type)
                             {
                                 case "text":
-                                    if (payload.payload.text != null)
-                                        await sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + payload.payload.text.ToString(), chat.ToId, "", "text", campaignId: msgData.Id);
+                                    if (botRes.payload.text != null)
+                                        await sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + botRes.payload.text.ToString(), chat.ToId, "", "text", campaignId: msgData.Id);
                                     break;
                                 case "image":
 
-                                    if (payload.payload.imageUrl != null)
-                                        await sendMessage(detail.ProcessBy.ToString(), payload.payload.imageUrl.ToString(), chat.ToId, "", "image", campaignId: msgData.Id);
+                                    if (botRes.payload.imageUrl != null)
+                                        await sendMessage(detail.ProcessBy.ToString(), botRes.payload.imageUrl.ToString(), chat.ToId, "", "image", campaignId: msgData.Id);
                                     break;
                                 case "audio":
 
-                                    if (payload.payload.audioUrl != null)
+                                    if (botRes.payload.audioUrl != null)
                                     {
-                                        string fileName = payload.payload.audioUrl.ToString();
+                                        string realUrl = botRes.payload.audioUrl.ToString();
                                         // The last dot-separated part of the URL's file name is sent
                                         // as the message type, so "clip.ogg?v=1" gives "ogg". A name
                                         // with no dot passes in whole.
-                                        var filethumbs = Path.GetFileName(new Uri(fileName).AbsolutePath).Split('.');
-                                        var filethumb = filethumbs[filethumbs.Length - 1];
-                                        await sendMessage(detail.ProcessBy.ToString(), payload.payload.audioUrl.ToString(), chat.ToId, "", filethumb, campaignId: msgData.Id);
+                                        var ext = Path.GetFileName(new Uri(realUrl).AbsolutePath).Split('.');
+                                        var ex = ext[ext.Length - 1];
+                                        await sendMessage(detail.ProcessBy.ToString(), botRes.payload.audioUrl.ToString(), chat.ToId, "", ex, campaignId: msgData.Id);
                                     }
                                     break;
                                 case "video":
 
-                                    if (payload.payload.videoUrl != null)
-                                        await sendMessage(detail.ProcessBy.ToString(), payload.payload.videoUrl.ToString(), chat.ToId, "", "video", campaignId: msgData.Id);
+                                    if (botRes.payload.videoUrl != null)
+                                        await sendMessage(detail.ProcessBy.ToString(), botRes.payload.videoUrl.ToString(), chat.ToId, "", "video", campaignId: msgData.Id);
                                     break;
                                 case "file":
 
-                                    if (payload.payload.fileUrl != null && payload.payload.title != null)
+                                    if (botRes.payload.fileUrl != null && botRes.payload.title != null)
                                     {
-                                        string fileName = payload.payload.title.ToString();
-                                        var filethumbs = fileName.Split('.');
-                                        var filethumb = filethumbs[filethumbs.Length - 1];
+                                        string fileName = botRes.payload.title.ToString();
+                                        var ext = fileName.Split('.');
+                                        var ex = ext[ext.Length - 1];
                                         // The name is the title before ".ext", so "report.pdf"
                                         // gives "report".
-                                        await sendMessage(detail.ProcessBy.ToString(), payload.payload.fileUrl.ToString(), chat.ToId, "", filethumb, fileName.Split(string.Concat(".", filethumb))[0], campaignId: msgData.Id);
+                                        await sendMessage(detail.ProcessBy.ToString(), botRes.payload.fileUrl.ToString(), chat.ToId, "", ex, fileName.Split(string.Concat(".", ex))[0], campaignId: msgData.Id);
                                     }
                                     break;
                                 case "location":
 
                                     // The address must be present, but only latitude and longitude
                                     // go into the link (zoom 20).
-                                    if (payload.payload.address != null && payload.payload.latitude != null && payload.payload.longitude != null)
+                                    if (botRes.payload.address != null && botRes.payload.latitude != null && botRes.payload.longitude != null)
                                     {
-                                        var linkGmaps = $"https://maps.google.com/maps?q={payload.payload.latitude.ToString()},{payload.payload.longitude.ToString()}&z=20";
+                                        var linkGmaps = $"https://maps.google.com/maps?q={botRes.payload.latitude.ToString()},{botRes.payload.longitude.ToString()}&z=20";
 
                                         await sendMessage(detail.ProcessBy.ToString(), string.Concat(acc.BotName, ": ", linkGmaps), chat.ToId, "", "text", campaignId: msgData.Id);
                                     }
                                     break;
                                 case "choice":
-                                    if (payload.payload.options != null)
+                                    if (botRes.payload.options != null)
                                     {
-                                        var lbl = "";
-                                        var txt = "";
+                                        var opts = "";
+                                        var opt = "";
 
-                                        foreach (var dt in payload.payload.options)
+                                        foreach (var opc in botRes.payload.options)
                                         {
                                             // Each option becomes "- label", then an indented
                                             // ketik "value" line. Options are joined by newlines,
                                             // so an empty list sends nothing.
-                                            txt = "- " + dt.label.ToString() + "\n" + $"    ketik \"{dt.value.ToString()}\"";
+                                            opt = "- " + opc.label.ToString() + "\n" + $"    ketik \"{opc.value.ToString()}\"";
 
-                                            lbl += lbl == "" ? txt : "\n" + txt;
+                                            opts += opts == "" ? opt : "\n" + opt;
                                         }
 
-                                        if (lbl != "")
+                                        if (opts != "")
                                         {
-                                            await sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + payload.payload.text?.ToString() + "\n" + lbl, chat.ToId, "", "text", campaignId: msgData.Id);
+                                            await sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + botRes.payload.text?.ToString() + "\n" + opts, chat.ToId, "", "text", campaignId: msgData.Id);
                                         }
                                     }
                                     break;
                                 // This is formatted the same way as choice.
                                 case "dropdown":
-                                    if (payload.payload.options != null)
+                                    if (botRes.payload.options != null)
                                     {
-                                        var lbl = "";
-                                        var txt = "";
+                                        var opts = "";
+                                        var opt = "";
 
-                                        foreach (var dt in payload.payload.options)
+                                        foreach (var opc in botRes.payload.options)
                                         {
-                                            txt = "- " + dt.label.ToString() + "\n" + $"    ketik \"{dt.value.ToString()}\"";
+                                            opt = "- " + opc.label.ToString() + "\n" + $"    ketik \"{opc.value.ToString()}\"";
 
-                                            lbl += lbl == "" ? txt : "\n" + txt;
+                                            opts += opts == "" ? opt : "\n" + opt;
                                         }
 
-                                        if (lbl != "")
+                                        if (opts != "")
                                         {
-                                            await sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + payload.payload.text?.ToString() + "\n" + lbl, chat.ToId, "", "text", campaignId: msgData.Id);
+                                            await sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + botRes.payload.text?.ToString() + "\n" + opts, chat.ToId, "", "text", campaignId: msgData.Id);
                                         }
                                     }
                                     break;
                                 case "carousel":
-                                    if (payload.payload.items != null)
+                                    if (botRes.payload.items != null)
                                     {
                                         var strItems = "";
                                         var line = "";
 
-                                        foreach (var dt in payload.payload.items)
+                                        foreach (var it in botRes.payload.items)
                                         {
                                             // Each item is title, subtitle and image URL on
                                             // separate lines, with a trailing newline, so items
                                             // are separated by a blank line. A missing field
                                             // leaves its line empty.
-                                            line = "- " + dt.title?.ToString() + "\n" + dt.subtitle?.ToString() + "\n" + dt.imageUrl?.ToString() + "\n" + "";
+                                            line = "- " + it.title?.ToString() + "\n" + it.subtitle?.ToString() + "\n" + it.imageUrl?.ToString() + "\n" + "";
 
                                             strItems += strItems == "" ? line : "\n" + line;
                                         }
@@ -229,12 +229,12 @@ namespace EvdaVel
                                     break;
                                 case "card":
                                     // Only the card image is sent.
-                                    if (payload.payload.imageUrl != null)
-                                        await sendMessage(detail.ProcessBy.ToString(), payload.payload.imageUrl.ToString(), chat.ToId, "", "image", campaignId: msgData.Id);
+                                    if (botRes.payload.imageUrl != null)
+                                        await sendMessage(detail.ProcessBy.ToString(), botRes.payload.imageUrl.ToString(), chat.ToId, "", "image", campaignId: msgData.Id);
                                     break;
                                 default:
                                     // Unknown types send nothing and leave only a warning.
-                                    Log.Warning(string.Concat("ProcessMessage -> BotpressCloud -> ", payload.type, " not found in case"));
+                                    Log.Warning(string.Concat("ProcessMessage -> BotpressCloud -> ", botRes.type, " not found in case"));
                                     break;
                             }
                         }
@@ -248,10 +248,10 @@ namespace EvdaVel
                     // q=1.2,3.4 and zoom 21.
                     if (detail.Body.Contains("[-{=||=}-]"))
                     {
-                        var noteParts = detail.Body.Split("[-{=||=}-]");
-                        if (noteParts.Length > 0)
+                        var loc = detail.Body.Split("[-{=||=}-]");
+                        if (loc.Length > 0)
                         {
-                            noteTag = $"https://maps.google.com/maps?q={noteParts[0]},{noteParts[1]}&z=21";
+                            mapsUrl = $"https://maps.google.com/maps?q={loc[0]},{loc[1]}&z=21";
                         }
                     }
 
@@ -262,9 +262,9 @@ namespace EvdaVel
                         {
                             IdTo = chat.ToId,
                             IdFrom = chat.Detail.ProcessBy.ToString(),
-                            IdAgent = chat.Detail.Note == null ? "0" : (noteTag != "" ? string.Concat(chat.Detail.Note, "[-{=||=}-]") : chat.Detail.Note),
+                            IdAgent = chat.Detail.Note == null ? "0" : (mapsUrl != "" ? string.Concat(chat.Detail.Note, "[-{=||=}-]") : chat.Detail.Note),
                             IdPesan = msgData.Id,
-                            Pesan = detail.Body == "" ? fileNames.FirstOrDefault() : (noteTag != "" ? noteTag : detail.Body),
+                            Pesan = detail.Body == "" ? fileNames.FirstOrDefault() : (mapsUrl != "" ? mapsUrl : detail.Body),
                             dariCRM = chat.Source== "OutboxCRM",
                             ExtraJson = detail.ExtraJson
                         });
@@ -274,7 +274,7 @@ namespace EvdaVel
 
                     // A location body is sent as its maps link instead of the raw text.
                     if (detail.Body != "")
-                        await sendMessage(detail.ProcessBy.ToString(), noteTag != "" ? noteTag : detail.Body, chat.ToId, "", "text", campaignId: msgData.Id, name: msgData.Name);
+                        await sendMessage(detail.ProcessBy.ToString(), mapsUrl != "" ? mapsUrl : detail.Body, chat.ToId, "", "text", campaignId: msgData.Id, name: msgData.Name);
 
                     // With the body cleared, the attachment block below runs whenever there is at
                     // least one attachment.
@@ -295,35 +295,35 @@ namespace EvdaVel
                             ExtraJson = detail.ExtraJson
                         });
                         step = 13;
-                        foreach (var fileUrl in attachments)
+                        foreach (var f in attachments)
                         {
-                            var filename = fileUrl.Filename;
+                            var filename = f.Filename;
 
-                            var filethumbs = filename.Split('.');
-                            if (filethumbs.Length > 0)
+                            var ext = filename.Split('.');
+                            if (ext.Length > 0)
                             {
-                                var filethumb = filethumbs[filethumbs.Length - 1];
+                                var ex = ext[ext.Length - 1];
                                 // The extension test ignores case, so "PNG" is sent as an image
                                 // and "MP4" as a video.
-                                if (filethumb.ToLower() == "png" || filethumb.ToLower() == "jpg" || filethumb.ToLower() == "jpeg")
+                                if (ex.ToLower() == "png" || ex.ToLower() == "jpg" || ex.ToLower() == "jpeg")
                                 {
-                                    await sendMessage(detail.ProcessBy.ToString(), filename, chat.ToId, fileUrl.Caption, "image", campaignId: msgData.Id, name:  msgData.Name);
+                                    await sendMessage(detail.ProcessBy.ToString(), filename, chat.ToId, f.Caption, "image", campaignId: msgData.Id, name:  msgData.Name);
                                 }
-                                else if (filethumb.ToLower() == "mp4")
+                                else if (ex.ToLower() == "mp4")
                                 {
                                     // The video name is the original name cut at the first ".mp4",
                                     // so "clip.mp4" gives "clip".
-                                    await sendMessage(detail.ProcessBy.ToString(), fileUrl.Filename, chat.ToId, fileUrl.Caption, "video", fileUrl.Name.Split(string.Concat(".", filethumb))[0], campaignId: msgData.Id, name: msgData.Name);
+                                    await sendMessage(detail.ProcessBy.ToString(), f.Filename, chat.ToId, f.Caption, "video", f.Name.Split(string.Concat(".", ex))[0], campaignId: msgData.Id, name: msgData.Name);
                                 }
-                                else if (fileUrl.Name == "[-|<=WhatsApp=>|-]")
+                                else if (f.Name == "[-|<=WhatsApp=>|-]")
                                 {
-                                    await sendMessage(detail.ProcessBy.ToString(), fileUrl.Filename, chat.ToId, fileUrl.Caption, filethumb, fileUrl.Filename.Split(string.Concat(".", filethumb))[0], campaignId: msgData.Id, name: msgData.Name);
+                                    await sendMessage(detail.ProcessBy.ToString(), f.Filename, chat.ToId, f.Caption, ex, f.Filename.Split(string.Concat(".", ex))[0], campaignId: msgData.Id, name: msgData.Name);
                                 }
                                 else
                                 {
                                     // In other files the extension is passed as the message type,
                                     // along with the original name.
-                                    await sendMessage(detail.ProcessBy.ToString(), fileUrl.Filename, chat.ToId, fileUrl.Caption, filethumb, fileUrl.Name, campaignId: msgData.Id, name: msgData.Name);
+                                    await sendMessage(detail.ProcessBy.ToString(), f.Filename, chat.ToId, f.Caption, ex, f.Name, campaignId: msgData.Id, name: msgData.Name);
                                 }
                             }
                         }
