@@ -191,17 +191,15 @@ namespace DalneRia
         }
 
         /// <summary>
-        /// Auto layout lets the runtime order fields freely; these structs are only used in managed
-        /// code.
+        /// What CollectContactArrays and CollectMessageArrays search for and collect, passed by ref
+        /// through their recursion.
         /// </summary>
-        [StructLayout(LayoutKind.Auto)]
         private struct ContactBatch
         {
             public string target;
             public List<JArray> contactArray;
         }
 
-        [StructLayout(LayoutKind.Auto)]
         private struct MessageBatch
         {
             public List<string> target;
