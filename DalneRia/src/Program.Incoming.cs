@@ -16,7 +16,7 @@ public partial class Program
     /// </summary>
     private async void PesanMasuk(IWebSocketFrame message)
     {
-        int items = 0;
+        int step = 0;
         try
         {
             // Only binary frames are decoded. Text frames are ignored.
@@ -208,16 +208,16 @@ public partial class Program
                         }
                         catch (Exception ex)
                         {
-                            Log.Error($"PesanMasuk step {items}: {ex.Message}");
+                            Log.Error($"PesanMasuk step {step}: {ex.Message}");
                         }
                     });
                 }
             }
         }
-        catch (Exception dt)
+        catch (Exception ex)
         {
-            // items is never changed from 0, so this log always shows step 0.
-            Log.Error($"PesanMasuk step {items}: {dt.Message}");
+            // step is never changed from 0, so this log always shows step 0.
+            Log.Error($"PesanMasuk step {step}: {ex.Message}");
         }
     }
 }
