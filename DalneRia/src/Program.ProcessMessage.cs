@@ -22,8 +22,6 @@ namespace DalneRia
 
             try
             {
-                step = 1;
-                step = 2;
                 step = 3;
                 var data = msg.Data;
                 var detail = msg.Detail;

@@ -22,8 +22,6 @@ namespace EvdaVel
             var step = 0;
             try
             {
-                step = 1;
-                step = 2;
                 step = 3;
                 var msgData = chat.Data;
                 var detail = chat.Detail;
